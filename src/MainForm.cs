@@ -283,7 +283,7 @@ namespace Med_Log_Backup
             Device dev = lstPairedDevices.SelectedItem as Device;
             if (dev == null)
             {
-                MessageBox.Show("Please select a device to backup first.");
+                MessageBox.Show("Please select a device to restore first.");
                 return;
             }
             string path = null;
