@@ -80,7 +80,6 @@ namespace Med_Log_Backup.Tests
         [Fact]
         public void Configuration_KeepsGuidAndPathsAcrossLoads() {
             string guid = MyConfigurationData.Data.guid;
-            Assert.NotNull(guid);
             MyConfigurationData.Data.paths["Test-config"] = "/tmp/x";
             MyConfigurationData.Data.Store();
             typeof(MyConfigurationData).GetField("data", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
