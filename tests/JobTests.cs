@@ -44,10 +44,16 @@ namespace Med_Log_Backup.Tests
             }
         }
 
-        /// <summary>Waits for the phone's PairingForm and pairs with the code that the phone shows.</summary>
-        static Device Pair(MainForm form, Phone phone) {
+        /// <summary>Waits until the phone is found unpaired, with its PairingForm open.</summary>
+        static Device Unpaired(MainForm form, Phone phone) {
             Device dev = null;
             WaitFor(() => (dev = form.pairings.Keys.FirstOrDefault(d => d.Service.Name == phone.Name)) != null);
+            return dev;
+        }
+
+        /// <summary>Pairs with the code that the phone shows.</summary>
+        static Device Pair(MainForm form, Phone phone) {
+            Device dev = Unpaired(form, phone);
             PairingForm pairing = form.pairings[dev];
             pairing.Controls.OfType<TextBox>().Single().Text = phone.Code;
             pairing.AcceptButton.PerformClick();
@@ -56,6 +62,10 @@ namespace Med_Log_Backup.Tests
 
         static object Call(string method, params object[] args) {
             return typeof(MainForm).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance).Invoke(null, args);
+        }
+
+        static string NewFolder() {
+            return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
         }
 
         static MainForm.StoredBackup Read(string file) {
@@ -90,8 +100,8 @@ namespace Med_Log_Backup.Tests
         [Fact]
         public void Discovery_OpensPairingAndDropsTheDeviceWhenItEnds() {
             using (Phone phone = new Phone(Data("a"))) Run(form => {
-                Device dev = null;
-                WaitFor(() => (dev = form.devices.FirstOrDefault(d => d.Service.Name == phone.Name)) != null);
+                Device dev = Unpaired(form, phone);
+                Assert.Contains(dev, form.devices);
                 PairingForm pairing = form.pairings[dev];
                 Assert.NotNull(phone.Code);
                 phone.Dispose();
@@ -114,8 +124,7 @@ namespace Med_Log_Backup.Tests
         public void Pairing_RefusesWrongCodesThenListsTheDevice() {
             using (Phone phone = new Phone(Data("a"))) {
                 Run(form => {
-                    Device dev = null;
-                    WaitFor(() => (dev = form.pairings.Keys.FirstOrDefault(d => d.Service.Name == phone.Name)) != null);
+                    Device dev = Unpaired(form, phone);
                     PairingForm pairing = form.pairings[dev];
                     TextBox code = pairing.Controls.OfType<TextBox>().Single();
                     foreach (string wrong in new[] { "no number", ((int.Parse(phone.Code) + 1) % 10000).ToString() }) {
@@ -142,7 +151,7 @@ namespace Med_Log_Backup.Tests
         [Fact]
         public void Backup_WritesEveryPageOfThePhonesLog() {
             MainForm.StoredBackup data = Data("a");
-            string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+            string folder = NewFolder();
             using (Phone phone = new Phone(data)) Run(form => {
                 Device dev = Pair(form, phone);
                 MyConfigurationData.Data.paths[phone.Name] = folder;
@@ -161,7 +170,7 @@ namespace Med_Log_Backup.Tests
             MainForm.StoredBackup other = Data("b");
             // A comment equal to one in an earlier chunk must be sent too.
             other.comments = other.comments.Concat(other.comments.Take(1)).ToArray();
-            string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+            string folder = NewFolder();
             using (Phone phone = new Phone(Data("a"))) Run(form => {
                 Device dev = Pair(form, phone);
                 Call("PerformRestore", dev, other);

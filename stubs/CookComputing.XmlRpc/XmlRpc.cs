@@ -123,8 +123,9 @@ namespace CookComputing.XmlRpc
                 switch (typed == null ? "string" : typed.Name.LocalName) {
                     case "array":
                         XElement[] items = typed.Element("data").Elements("value").ToArray();
-                        Array array = Array.CreateInstance(target.IsArray ? target.GetElementType() : typeof(object), items.Length);
-                        for (int i = 0; i < items.Length; i++) array.SetValue(Read(items[i], array.GetType().GetElementType()), i);
+                        Type element = target.IsArray ? target.GetElementType() : typeof(object);
+                        Array array = Array.CreateInstance(element, items.Length);
+                        for (int i = 0; i < items.Length; i++) array.SetValue(Read(items[i], element), i);
                         return array;
                     case "struct":
                         if (target == typeof(object) || target == typeof(XmlRpcStruct)) {
