@@ -170,13 +170,19 @@ namespace Med_Log_Backup
             circularProgressControl1.Visible = true;
             circularProgressControl1.Start();
             new Thread(delegate() {
-                PerformBackup(dev, path);
+                string error = null;
+                try {
+                    PerformBackup(dev, path);
+                } catch (Exception ex) {
+                    error = ex.Message;
+                }
                 // Idle and the progress control belong to the UI thread, so they are reset through
-                // Invoke.
+                // Invoke, and a failure is shown there.
                 this.Invoke((MethodInvoker)delegate() {
                     this.Idle = true;
                     circularProgressControl1.Stop();
                     circularProgressControl1.Visible = false;
+                    if (error != null) MessageBox.Show("Backup failed: " + error);
                 });
             }).Start();
         }
@@ -184,72 +190,78 @@ namespace Med_Log_Backup
         /// <summary>
         /// Runs on a worker thread, so it must not touch controls. The order matters: beginBackup
         /// opens the session, the reads follow, and endBackup is only sent after the file has been
-        /// written.
+        /// written and closed, or after a read or the file failed.
         /// </summary>
         private static void PerformBackup(Device dev, string path) {
             string guid = MyConfigurationData.Data.guid;
             dev.RemoteObj.beginBackup(guid);
-            UnitsStruct units = dev.RemoteObj.getUnits(guid);
+            try {
+                UnitsStruct units = dev.RemoteObj.getUnits(guid);
 
-            // Comments are fetched in pages. Each call starts at the running count, and the loop
-            // stops on the first empty page. For example, pages of 10, 10 and 3 entries, then 0,
-            // give starts of 0, 10, 20 and 23.
-            int start = 0;
-            List<CommentStruct> comments = new List<CommentStruct>();
-            CommentsStruct cs = dev.RemoteObj.getComments(guid, start);
-            comments.AddRange(cs.data);
-            start += cs.data.Length;
-            while (cs.data.Length > 0) {
-                cs = dev.RemoteObj.getComments(guid, start);
+                // Comments are fetched in pages. Each call starts at the running count, and the loop
+                // stops on the first empty page. For example, pages of 10, 10 and 3 entries, then 0,
+                // give starts of 0, 10, 20 and 23.
+                int start = 0;
+                List<CommentStruct> comments = new List<CommentStruct>();
+                CommentsStruct cs = dev.RemoteObj.getComments(guid, start);
                 comments.AddRange(cs.data);
                 start += cs.data.Length;
-            }
+                while (cs.data.Length > 0) {
+                    cs = dev.RemoteObj.getComments(guid, start);
+                    comments.AddRange(cs.data);
+                    start += cs.data.Length;
+                }
 
-            MedicinesStruct meds = dev.RemoteObj.getMedicines(guid);
-            // Keyed by the medicine's position in meds.data, which is the same index
-            // restoreEntries later uses for that medicine.
-            Dictionary<int, List<MedDataStruct>> mdd = new Dictionary<int, List<MedDataStruct>>();
-            for (int i = 0; i < meds.data.Length; i++) {
-                mdd[i] = new List<MedDataStruct>();
-                // The offset is reset for each medicine because entry paging is per medicine
-                // index.
-                start = 0;
-                MedDatasStruct mds = dev.RemoteObj.getMedicineData(guid, i, start);
-                start += mds.data.Length;
-                mdd[i].AddRange(mds.data);
-                while (mds.data.Length > 0) {
-                    mds = dev.RemoteObj.getMedicineData(guid, i, start);
+                MedicinesStruct meds = dev.RemoteObj.getMedicines(guid);
+                // Keyed by the medicine's position in meds.data, which is the same index
+                // restoreEntries later uses for that medicine.
+                Dictionary<int, List<MedDataStruct>> mdd = new Dictionary<int, List<MedDataStruct>>();
+                for (int i = 0; i < meds.data.Length; i++) {
+                    mdd[i] = new List<MedDataStruct>();
+                    // The offset is reset for each medicine because entry paging is per medicine
+                    // index.
+                    start = 0;
+                    MedDatasStruct mds = dev.RemoteObj.getMedicineData(guid, i, start);
                     start += mds.data.Length;
                     mdd[i].AddRange(mds.data);
+                    while (mds.data.Length > 0) {
+                        mds = dev.RemoteObj.getMedicineData(guid, i, start);
+                        start += mds.data.Length;
+                        mdd[i].AddRange(mds.data);
+                    }
                 }
-            }
 
-            // The file name has minute resolution with unpadded parts, such as 2024_3_5__9_7.bin.
-            // A second backup in the same minute overwrites the first because of FileMode.Create.
-            FileStream fs = new FileStream(path + "\\" + DateTime.Now.Year + "_" + DateTime.Now.Month + "_" + DateTime.Now.Day + "__" + DateTime.Now.Hour + "_" + DateTime.Now.Minute + ".bin", FileMode.Create);
-            BinaryFormatter bf = new BinaryFormatter();
-            List<MedicineStruct> lms = new List<MedicineStruct>();
-            // Medicines arrive as untyped XML-RPC structs, so they are converted field by field
-            // into the serializable MedicineStruct.
-            foreach (XmlRpcStruct med in meds.data) {
-                lms.Add(new MedicineStruct() {
-                    comment = Convert.ToString(med["comment"]),
-                    defaultDosis = Convert.ToDouble(med["defaultDosis"]),
-                    inactive = Convert.ToBoolean(med["inactive"]),
-                    name = Convert.ToString(med["name"]),
-                    numEntries = Convert.ToInt32(med["numEntries"]),
-                    unit = Convert.ToString(med["unit"])
-                });
+                // The file name has minute resolution with unpadded parts, such as 2024_3_5__9_7.bin.
+                // A second backup in the same minute overwrites the first because of FileMode.Create.
+                FileStream fs = new FileStream(path + "\\" + DateTime.Now.Year + "_" + DateTime.Now.Month + "_" + DateTime.Now.Day + "__" + DateTime.Now.Hour + "_" + DateTime.Now.Minute + ".bin", FileMode.Create);
+                try {
+                    BinaryFormatter bf = new BinaryFormatter();
+                    List<MedicineStruct> lms = new List<MedicineStruct>();
+                    // Medicines arrive as untyped XML-RPC structs, so they are converted field by field
+                    // into the serializable MedicineStruct.
+                    foreach (XmlRpcStruct med in meds.data) {
+                        lms.Add(new MedicineStruct() {
+                            comment = Convert.ToString(med["comment"]),
+                            defaultDosis = Convert.ToDouble(med["defaultDosis"]),
+                            inactive = Convert.ToBoolean(med["inactive"]),
+                            name = Convert.ToString(med["name"]),
+                            numEntries = Convert.ToInt32(med["numEntries"]),
+                            unit = Convert.ToString(med["unit"])
+                        });
+                    }
+                    StoredBackup sb = new StoredBackup() {
+                        units = units.data,
+                        comments = comments.ToArray(),
+                        medicines = lms.ToArray(),
+                        medicineData = mdd
+                    };
+                    bf.Serialize(fs, sb);
+                } finally {
+                    fs.Close();
+                }
+            } finally {
+                dev.RemoteObj.endBackup(guid);
             }
-            StoredBackup sb = new StoredBackup() {
-                units = units.data,
-                comments = comments.ToArray(),
-                medicines = lms.ToArray(),
-                medicineData = mdd
-            };
-            bf.Serialize(fs, sb);
-            dev.RemoteObj.endBackup(guid);
-            fs.Close();
         }
 
         /// <summary>
@@ -265,15 +277,21 @@ namespace Med_Log_Backup
         }
 
         /// <summary>
-        /// Limits deserialization to this assembly's types, plus generic collections and DateTime
-        /// from mscorlib. Returning null keeps the default binding. Any other type aborts the load
-        /// with an exception.
+        /// Limits deserialization to this assembly's types, plus the generic collections that a
+        /// StoredBackup is made of and DateTime from mscorlib. Returning null keeps the default
+        /// binding. Any other type aborts the load with an exception.
         /// </summary>
         private sealed class BackupBinder : SerializationBinder {
+            // A generic name is resolved as the default binding does, so that its arguments are
+            // checked too.
+            static readonly Type[] collections = {
+                typeof(Dictionary<int, List<MedDataStruct>>), typeof(KeyValuePair<int, List<MedDataStruct>>),
+                typeof(List<MedDataStruct>), EqualityComparer<int>.Default.GetType() };
+
             public override Type BindToType(string assemblyName, string typeName) {
                 string asm = new System.Reflection.AssemblyName(assemblyName).Name;
                 if (asm == typeof(StoredBackup).Assembly.GetName().Name) return null;
-                if (asm == "mscorlib" && (typeName.StartsWith("System.Collections.Generic.") || typeName == "System.DateTime")) return null;
+                if (asm == "mscorlib" && (Array.IndexOf(collections, Type.GetType(typeName)) >= 0 || typeName == "System.DateTime")) return null;
                 throw new SerializationException("Unexpected type in backup file: " + typeName);
             }
         }
@@ -298,21 +316,34 @@ namespace Med_Log_Backup
             ofd.Multiselect = false;
             if (ofd.ShowDialog() != DialogResult.OK) return;
             string file = ofd.FileName;
-            FileStream fs = new FileStream(file, FileMode.Open);
-            BinaryFormatter bf = new BinaryFormatter();
-            bf.Binder = new BackupBinder();
-            // The cast yields null if the file holds some other permitted type.
-            StoredBackup backup = bf.Deserialize(fs) as StoredBackup;
-            fs.Close();
+            FileStream fs = new FileStream(file, FileMode.Open, FileAccess.Read);
+            StoredBackup backup;
+            try {
+                BinaryFormatter bf = new BinaryFormatter();
+                bf.Binder = new BackupBinder();
+                // The cast yields null if the file holds some other permitted type.
+                backup = bf.Deserialize(fs) as StoredBackup;
+            } catch (SerializationException ex) {
+                MessageBox.Show("The backup file could not be read: " + ex.Message);
+                return;
+            } finally {
+                fs.Close();
+            }
             this.Idle = false;
             circularProgressControl1.Visible = true;
             circularProgressControl1.Start();
             new Thread(delegate() {
-                PerformRestore(dev, backup);
+                string error = null;
+                try {
+                    PerformRestore(dev, backup);
+                } catch (Exception ex) {
+                    error = ex.Message;
+                }
                 this.Invoke((MethodInvoker)delegate() {
                     this.Idle = true;
                     circularProgressControl1.Visible = false;
                     circularProgressControl1.Stop();
+                    if (error != null) MessageBox.Show("Restore failed: " + error);
                 });
             }).Start();
         }

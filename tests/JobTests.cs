@@ -156,12 +156,17 @@ namespace Med_Log_Backup.Tests
                 Device dev = Pair(form, phone);
                 MyConfigurationData.Data.paths[phone.Name] = folder;
                 form.lstPairedDevices.SelectedItem = dev;
-                ((Button)typeof(MainForm).GetField("btnBackup", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).PerformClick();
+                Button backupButton = (Button)typeof(MainForm).GetField("btnBackup", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+                backupButton.PerformClick();
                 Assert.False(form.Idle);
                 WaitFor(() => form.Idle);
                 MainForm.StoredBackup backup = Read(Directory.GetFiles(folder, "*.bin").Single());
                 Assert.Equal(data.units, backup.units);
                 AssertSameLog(data, backup);
+                // A phone that is gone before the list learns of it: the user is told, and the form takes input again.
+                phone.Dispose();
+                backupButton.PerformClick();
+                Assert.Equal(1, AnswerMessageBoxes(() => WaitFor(() => form.Idle)));
             });
         }
 
@@ -181,10 +186,13 @@ namespace Med_Log_Backup.Tests
 
         [Fact]
         public void BackupBinder_RefusesOtherTypes() {
-            MemoryStream stream = new MemoryStream();
-            new BinaryFormatter().Serialize(stream, new ArrayList { 1 });
-            stream.Position = 0;
-            Assert.Throws<SerializationException>(() => Deserialize(stream));
+            // The second is a generic collection that no backup is made of.
+            foreach (object other in new object[] { new ArrayList { 1 }, new List<string> { "x" } }) {
+                MemoryStream stream = new MemoryStream();
+                new BinaryFormatter().Serialize(stream, other);
+                stream.Position = 0;
+                Assert.Throws<SerializationException>(() => Deserialize(stream));
+            }
         }
     }
 }
