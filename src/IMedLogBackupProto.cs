@@ -25,7 +25,7 @@ namespace Med_Log_Backup {
         [XmlRpcMethod("getMedicines:")]
         MedicinesStruct getMedicines(string guid);
         [XmlRpcMethod("getMedicineData:medicine:startAt:")]
-        MedDatasStruct getMedicineData(string data, int medicine, int index);
+        MedDatasStruct getMedicineData(string guid, int medicine, int startindex);
         [XmlRpcMethod("endBackup:")]
         bool endBackup(string guid);
         [XmlRpcMethod("beginRestore:withMedicines:")]

@@ -383,7 +383,7 @@ namespace Med_Log_Backup
                     while (current < maxcount && current < mds.Count) {
                         tsmds.Add(mds[current++]);
                     }
-                    foreach (MedDataStruct comment in tsmds) mds.Remove(comment);
+                    foreach (MedDataStruct entry in tsmds) mds.Remove(entry);
                     dev.RemoteObj.restoreEntries(guid, i, tsmds.ToArray());
                     tsmds.Clear();
                 }
