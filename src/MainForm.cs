@@ -30,8 +30,7 @@ namespace Med_Log_Backup
                 return this.idle;
             }
             set {
-                bool changed = false;
-                if (this.idle != value) changed = true;
+                bool changed = this.idle != value;
                 this.idle = value;
                 if (changed && IdleChanged != null) {
                     IdleChanged(this, EventArgs.Empty);
